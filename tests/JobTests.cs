@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using PeakStaminaHost.Example;
+using Xunit;
+
+// 插件、场景与房间都是静态的，测试逐个运行
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PeakStaminaHost.Tests
+{
+    // 每个任务一条短测试，都经由示例的宿主（与 dotnet run --project example 同一条路）
+    public class JobTests
+    {
+        private static string NewGameDir() => Path.Combine(Path.GetTempPath(), "psh-" + Guid.NewGuid().ToString("N"));
+
+        private static Host Start(string configDir = null)
+        {
+            Paths.ConfigPath = configDir ?? NewGameDir();
+            return new Host();
+        }
+
+        // 返回期间打印到控制台的全部内容
+        private static string Capture(Action action)
+        {
+            var output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try { action(); }
+            finally { Console.SetOut(console); }
+            return output.ToString();
+        }
+
+        private static string Run(Host host, params string[] lines) => Capture(() => Array.ForEach(lines, host.Do));
+
+        private static string Entry(Host host, string section, string key) => host.Plugin.Config[section, key].GetSerializedValue();
+
+        [Fact]
+        public void Load_WritesTheSevenEntries_AndAnEditedFileIsInForceAfterCreate()
+        {
+            string dir = NewGameDir();
+            Assert.Contains("PeakStaminaHost v1.11.1 loaded", Capture(() => Start(dir)));
+            string file = Path.Combine(dir, "com.peakstaminahost.mod.cfg");
+            Assert.Equal(7, File.ReadAllLines(file).Count(line => line.Contains(" = ")));
+
+            File.WriteAllText(file, File.ReadAllText(file).Replace("上限倍率(%) = 100", "上限倍率(%) = 300"));
+            Host host = Start(dir);
+            Run(host, "create");
+            Assert.Equal(3f, host.Character.GetMaxStamina());
+        }
+
+        [Fact]
+        public void CapPercent_ScalesTheMax_AndBadInputIsWrittenBack()
+        {
+            Host host = Start();
+            Run(host, "create", "set 体力上限 上限倍率(%) 250");
+            Assert.Equal(2.5f, host.Character.GetMaxStamina());
+
+            Run(host, "set 体力上限 上限倍率(%) abc");
+            Assert.Equal(1f, host.Character.GetMaxStamina());
+            Assert.Equal("100", Entry(host, "体力上限", "上限倍率(%)"));
+
+            Run(host, "set 体力上限 上限倍率(%) 900");
+            Assert.Equal(5f, host.Character.GetMaxStamina());
+            Assert.Equal("500", Entry(host, "体力上限", "上限倍率(%)"));
+        }
+
+        [Fact]
+        public void ExtraBar_LeavesTheMax_AndPassesOutAtItsCap()
+        {
+            Host host = Start();
+            Run(host, "create", "status Injury 0.3");
+            Assert.Equal(1f, host.Character.GetMaxStamina());
+            Assert.False(host.Character.data.passedOut);
+
+            Run(host, "status Hunger 0.2");
+            Assert.True(host.Character.data.passedOut);
+
+            Run(host, "set 独立负面条 独立负面条上限(%) 80");
+            Assert.False(host.Character.data.passedOut);
+            // 超出 10~100 的输入被钳制
+            Run(host, "set 独立负面条 独立负面条上限(%) 150");
+            Assert.Equal("100", Entry(host, "独立负面条", "独立负面条上限(%)"));
+
+            // 关：负面压体力上限，近满条才倒地
+            Run(host, "set 独立负面条 独立负面条 false");
+            Assert.Equal(0.5f, host.Character.GetMaxStamina(), 3);
+            Assert.False(host.Character.data.passedOut);
+            Run(host, "status Cold 0.5");
+            Assert.True(host.Character.data.passedOut);
+        }
+    }
+}
