@@ -90,5 +90,44 @@ namespace PeakStaminaHost.Tests
             Run(host, "status Cold 0.5");
             Assert.True(host.Character.data.passedOut);
         }
+
+        [Fact]
+        public void InfiniteStamina_KeepsTheBarFull()
+        {
+            Host host = Start();
+            Run(host, "create", "set 体力上限 上限倍率(%) 250", "set 体力上限 全房无限体力 true", "climb 0.4");
+            Assert.Equal(2.5f, host.Character.data.currentStamina);
+
+            Run(host, "set 体力上限 全房无限体力 false", "climb 0.4");
+            Assert.Equal(2.1f, host.Character.data.currentStamina, 3);
+        }
+
+        [Fact]
+        public void NoHunger_ClearsHungerOnce_AndStopsOnlyHunger()
+        {
+            Host host = Start();
+            Run(host, "create", "status Hunger 0.3", "set 免伤/免饥饿 免饥饿 true", "");
+            Assert.Equal(0f, host.Character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger));
+
+            Run(host, "status Hunger 0.3", "status Cold 0.2");
+            Assert.Equal(0f, host.Character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger));
+            Assert.Equal(0.2f, host.Character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold));
+
+            Run(host, "set 免伤/免饥饿 免饥饿 false", "status Hunger 0.1");
+            Assert.Equal(0.1f, host.Character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger));
+        }
+
+        [Fact]
+        public void GodMode_StopsHarmAndDeath_ButNotHungerOrWeight()
+        {
+            Host host = Start();
+            Run(host, "create", "set 免伤/免饥饿 免伤无敌 true", "status Injury 0.5", "status Poison 0.2", "status Hunger 0.1", "status Weight 0.1", "die");
+            Assert.Equal(0.2f, host.Character.refs.afflictions.statusSum, 3);
+            Assert.False(host.Character.data.dead);
+
+            Run(host, "set 免伤/免饥饿 免伤无敌 false", "status Injury 0.5", "die");
+            Assert.Equal(0.7f, host.Character.refs.afflictions.statusSum, 3);
+            Assert.True(host.Character.data.dead);
+        }
     }
 }
