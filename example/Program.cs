@@ -60,11 +60,7 @@ namespace PeakStaminaHost.Example
                     if (w.Length > 1 && w[1] == "mod") master.CustomProperties["PSH_Mod_v"] = "1.11.1";
                     Join(master);
                     break;
-                case "leave":
-                    PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = false;
-                    PhotonNetwork.MasterClient = null;
-                    PhotonNetwork.LocalPlayer.CustomProperties.Clear();
-                    break;
+                case "leave": Leave(); break;
                 case "enter":
                     foreach (var callbacks in UnityEngine.Object.FindObjectsOfType<MonoBehaviourPunCallbacks>()) callbacks.OnPlayerEnteredRoom(new Player());
                     break;
@@ -98,9 +94,22 @@ namespace PeakStaminaHost.Example
         // 进房（像服务器那样设置房间状态）
         private static void Join(Player master)
         {
+            // 换房间：先离开当前房间，插件在房间外过一帧
+            if (PhotonNetwork.InRoom)
+            {
+                Leave();
+                StubLoop.RunFrame();
+            }
             PhotonNetwork.InRoom = true;
             PhotonNetwork.MasterClient = master;
             PhotonNetwork.IsMasterClient = master == PhotonNetwork.LocalPlayer;
+        }
+
+        private static void Leave()
+        {
+            PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = false;
+            PhotonNetwork.MasterClient = null;
+            PhotonNetwork.LocalPlayer.CustomProperties.Clear();
         }
 
         private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);

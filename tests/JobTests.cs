@@ -129,5 +129,46 @@ namespace PeakStaminaHost.Tests
             Assert.Equal(0.7f, host.Character.refs.afflictions.statusSum, 3);
             Assert.True(host.Character.data.dead);
         }
+
+        private static int Count(string log, string text) => log.Split(text).Length - 1;
+
+        [Fact]
+        public void Master_MarksItself_AndBroadcastsOnJoinChangeAndEnter()
+        {
+            Host host = Start();
+            string log = Run(host, "create");
+            Assert.Contains("[标记]", log);
+            Assert.Equal(1, Count(log, "[同步]"));
+            Assert.Equal(1, Count(Run(host, "set 体力上限 上限倍率(%) 250"), "[同步] 收到房主广播 倍率=2.5"));
+            Assert.Equal(1, Count(Run(host, "enter"), "[同步]"));
+            Assert.Contains("[标记]", Run(host, "leave", "create"));
+        }
+
+        [Fact]
+        public void Client_TakesTheModdedMastersValues()
+        {
+            Host host = Start();
+            Run(host, "join mod", "rpc 2 true false true true 0.8", "climb 0.5");
+            Assert.Equal(2f, host.Character.data.currentStamina);
+            Assert.Equal("200", Entry(host, "体力上限", "上限倍率(%)"));
+            Assert.Equal("80", Entry(host, "独立负面条", "独立负面条上限(%)"));
+            Assert.Equal("true", Entry(host, "免伤/免饥饿", "免伤无敌"));
+        }
+
+        [Fact]
+        public void Authority_OnlyAModdedMasterOverridesLocalEdits()
+        {
+            Host host = Start();
+            Assert.Contains("[权限]", Run(host, "create", "join mod", "set 体力上限 上限倍率(%) 300"));
+            Assert.Equal("100", Entry(host, "体力上限", "上限倍率(%)"));
+            Assert.Equal(1f, host.Character.GetMaxStamina());
+
+            // 房主没装：本机说了算，但不广播
+            Assert.DoesNotContain("[同步]", Run(host, "join", "set 体力上限 上限倍率(%) 300"));
+            Assert.Equal(3f, host.Character.GetMaxStamina());
+
+            Run(host, "leave", "set 体力上限 上限倍率(%) 150");
+            Assert.Equal(1.5f, host.Character.GetMaxStamina());
+        }
     }
 }
