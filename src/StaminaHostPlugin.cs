@@ -392,7 +392,7 @@ namespace PeakStaminaHost
         private QuickMenuWindow _window;     // game 的 MenuWindow 子类，负责锁人物 + 鼠标
         private BoolRow[] _bools;
         private TextRow[] _texts;
-        private bool _isOpen;
+        private bool _isOpen => _window != null && _window.isOpen; // 以窗口自身状态为准（ESC 经 MenuWindow 关闭时也对）
 
         // 反射拿 game 的 MenuWindow.Open/Close（非公开实例方法）。
         private static readonly MethodInfo OpenMethod  = typeof(MenuWindow).GetMethod("Open",  BindingFlags.NonPublic | BindingFlags.Instance);
@@ -425,7 +425,6 @@ namespace PeakStaminaHost
             if (_root == null || _window == null) return;
             RefreshValues();
             OpenMethod?.Invoke(_window, null); // game 的 MenuWindow.Open：锁人物 + 鼠标
-            _isOpen = true;
         }
 
         // 关掉菜单恢复游戏
@@ -433,7 +432,6 @@ namespace PeakStaminaHost
         {
             if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
             CloseMethod?.Invoke(_window, null); // MenuWindow.Close()：game 的原版关菜单（恢复人物 + 鼠标）
-            _isOpen = false;
         }
 
         // ---------------- 构建 UI ----------------
@@ -684,7 +682,7 @@ namespace PeakStaminaHost
         /// </summary>
         public override bool openOnStart => false;      // 启动时关着，由 F8 控制
         /// <summary>
-        /// ESC closes through the base class, not through CloseMenu.
+        /// ESC closes through the base class, not through CloseMenu; the controller reads isOpen.
         /// </summary>
         public override bool closeOnUICancel => true;   // ESC / UICancel 可关菜单 + 恢复游戏
     }

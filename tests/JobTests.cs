@@ -170,5 +170,19 @@ namespace PeakStaminaHost.Tests
             Run(host, "leave", "set 体力上限 上限倍率(%) 150");
             Assert.Equal(1.5f, host.Character.GetMaxStamina());
         }
+
+        [Fact]
+        public void Menu_OpensOnTheHotkey_EditsEntries_ClosesOnEscape_AndReopens()
+        {
+            Host host = Start();
+            Assert.Contains("[菜单] 独立负面条: 开 ON | 全房无限体力: 关 OFF", Run(host, "create", "key F8"));
+            Run(host, "click 全房无限体力", "type 体力上限(%) 250");
+            Assert.Equal("true", Entry(host, "体力上限", "全房无限体力"));
+            Assert.Equal(2.5f, host.Character.GetMaxStamina());
+
+            Assert.DoesNotContain("[菜单]", Run(host, "key Escape"));
+            Assert.Contains("[菜单] 独立负面条: 开 ON | 全房无限体力: 开 ON", Run(host, "key F8"));
+            Assert.DoesNotContain("[菜单]", Run(host, "click 关闭 (ESC)"));
+        }
     }
 }
