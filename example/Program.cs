@@ -50,7 +50,7 @@ namespace PeakStaminaHost.Example
         // 一条命令，然后跑一帧并打印
         public void Do(string line)
         {
-            string[] w = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+            string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             switch (w.Length == 0 ? "" : w[0])
             {
                 case "": break;
@@ -65,15 +65,14 @@ namespace PeakStaminaHost.Example
                     foreach (var callbacks in UnityEngine.Object.FindObjectsOfType<MonoBehaviourPunCallbacks>()) callbacks.OnPlayerEnteredRoom(new Player());
                     break;
                 case "rpc":
-                    string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     Character.refs.view.RPC("RPC_SetStaminaMultiplier", RpcTarget.All,
-                        Number(a[1]), bool.Parse(a[2]), bool.Parse(a[3]), bool.Parse(a[4]), bool.Parse(a[5]), Number(a[6]));
+                        Number(w[1]), bool.Parse(w[2]), bool.Parse(w[3]), bool.Parse(w[4]), bool.Parse(w[5]), Number(w[6]));
                     break;
                 case "climb": Character.UseStamina(Number(w[1])); break;
                 case "status": Character.refs.afflictions.AddStatus(Enum.Parse<CharacterAfflictions.STATUSTYPE>(w[1], true), Number(w[2])); break;
                 case "die": Character.DieInstantly(); break;
                 case "key": Input.Press(Enum.Parse<KeyCode>(w[1], true)); break;
-                case "click": Control(line.Trim().Substring(6).Trim()).GetComponent<Button>().onClick.Invoke(); break;
+                case "click": Control(string.Join(" ", w[1..])).GetComponent<Button>().onClick.Invoke(); break;
                 case "type":
                     // 输入时字段获得焦点（至少过一帧），离开字段时提交
                     TMP_InputField input = Control(w[1]).GetComponent<TMP_InputField>();
@@ -119,14 +118,20 @@ namespace PeakStaminaHost.Example
         {
             var statuses = new List<string>();
             foreach (CharacterAfflictions.STATUSTYPE type in Enum.GetValues<CharacterAfflictions.STATUSTYPE>())
-                if (Character.refs.afflictions.GetCurrentStatus(type) > 0f) statuses.Add($"{type}={Show(Character.refs.afflictions.GetCurrentStatus(type))}");
+            {
+                float amount = Character.refs.afflictions.GetCurrentStatus(type);
+                if (amount > 0f) statuses.Add($"{type}={Show(amount)}");
+            }
             Console.WriteLine($"[角色] 体力 {Show(Character.data.currentStamina)}/{Show(Character.GetMaxStamina())} | 负面 {(statuses.Count == 0 ? "无" : string.Join(" ", statuses))} | 倒地={Character.data.passedOut} | 死亡={Character.data.dead}");
             if (!PhotonNetwork.InRoom) Console.WriteLine("[房间] 离线");
             else Console.WriteLine($"[房间] 房主={(PhotonNetwork.IsMasterClient ? "本机" : "他人")} 房主有mod={PhotonNetwork.MasterClient.CustomProperties.ContainsKey("PSH_Mod_v")} 本机标记={(PhotonNetwork.LocalPlayer.CustomProperties.TryGetValue("PSH_Mod_v", out object mark) ? mark : "无")}");
             var rows = new List<string>();
             foreach (var (label, control) in Rows())
-                rows.Add(control.GetComponent<TMP_InputField>() is TMP_InputField field ? $"{label}: {field.text}"
-                    : label == control.GetComponentInChildren<TMP_Text>().text ? $"[{label}]" : $"{label}: {control.GetComponentInChildren<TMP_Text>().text}");
+            {
+                // 输入框显示其文字，按钮显示按钮上的字；无标签的按钮（关闭）只显示一次
+                string value = control.GetComponent<TMP_InputField>()?.text ?? control.GetComponentInChildren<TMP_Text>().text;
+                rows.Add(label == value ? $"[{label}]" : $"{label}: {value}");
+            }
             if (rows.Count > 0) Console.WriteLine("[菜单] " + string.Join(" | ", rows));
         }
 
