@@ -37,9 +37,8 @@ namespace PeakStaminaHost.Example
             // 新的游戏进程：场景、房间与补丁都从头开始
             StubLoop.Reset();
             new Harmony("com.peakstaminahost.mod").UnpatchAll("com.peakstaminahost.mod");
-            PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = false;
-            PhotonNetwork.MasterClient = null;
             PhotonNetwork.LocalPlayer = new Player();
+            Leave();
             // BepInEx：建插件物体，挂上插件（Awake）
             Plugin = new GameObject("BepInEx_Manager").AddComponent<StaminaHostPlugin>();
             // 游戏：生成本地玩家的角色

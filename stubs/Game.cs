@@ -97,7 +97,7 @@ public class MenuWindow : MonoBehaviour
         if (isOpen && closeOnUICancel && Input.GetKeyDown(KeyCode.Escape)) Close();
     }
 
-    internal virtual void Open()
+    internal void Open()
     {
         isOpen = true;
         gameObject.SetActive(true);
