@@ -132,7 +132,7 @@ namespace PeakStaminaHost
             // 标记设备：进房后写入自定义属性（一次）。
             if (inRoom && !_propMarked) EnsureModProperty();
 
-            // #2 单台测一致：只有有权限同步的设备（房主 / 单房）才广播；
+            // 只有有权限同步的设备（房主 / 单房）才广播；
             // 非房主装 mod 时忽略本地改动，让房主为准并强制同步到本地。
             // 权限判定：用「房主是否装了 mod（MasterHasMod）」而非「本机有 mod」——
             // 只有房主装了 mod 时房主才是权威；房主没装时每人各自独立（客机也说了算）。
@@ -175,7 +175,7 @@ namespace PeakStaminaHost
             _pending = true;
         }
 
-        // 是否有权限同步配置（#2）：
+        // 是否有权限同步配置：
         // 房主：总是权威。
         // 客机：若房主装了本模组 → 房主是权威（改设置无效，被强制同步）；
         //       若房主没装 → 每人各自独立（客机也能自己开无限/免伤等，不广播也不强制）。
@@ -366,7 +366,7 @@ namespace PeakStaminaHost
         internal void ReBroadcastToRoom() => Broadcast();
     }
 
-    // #2 新玩家进房后房主重新广播配置，避免客机一直用默认值。
+    // 新玩家进房后房主重新广播配置，避免客机一直用默认值。
     internal sealed class RoomCallbacks : MonoBehaviourPunCallbacks
     {
         public override void OnPlayerEnteredRoom(Player newPlayer)
