@@ -205,10 +205,9 @@ namespace PeakStaminaHost
         private void EnsureModProperty()
         {
             // MasterHasMod checks only that the key exists; the version value is informational.
-            var ht = new Hashtable { [ModPropKey] = "1.11.1" };
             // On a false return _propMarked stays false, so Update retries every frame while in
             // the room.
-            if (PhotonNetwork.LocalPlayer.SetCustomProperties(ht))
+            if (PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { [ModPropKey] = "1.11.1" }))
             {
                 _propMarked = true;
                 Log.LogInfo("[标记] 已写入 mod 玩家属性 PSH_Mod_v=1.11.1");
@@ -219,8 +218,7 @@ namespace PeakStaminaHost
         private bool PollConfigChanged()
         {
             // The first call only records a baseline and reports no change.
-            bool firstRun = !_pollInit;
-            if (firstRun)
+            if (!_pollInit)
             {
                 _pollInit = true;
                 _lastCap = _capPercent.Value;
@@ -297,7 +295,7 @@ namespace PeakStaminaHost
         {
             if (Character.localCharacter == null) return;
             // Prefer refs.view, and fall back to the character's own photonView when refs is null.
-            var pv = Character.localCharacter.refs != null ? Character.localCharacter.refs.view : ((MonoBehaviourPun)Character.localCharacter).photonView;
+            var pv = Character.localCharacter.refs != null ? Character.localCharacter.refs.view : Character.localCharacter.photonView;
             if (pv == null) return;
             // Parsed from the entries with the same helpers as ApplyLocal, so the values sent
             // agree with those applied locally.
@@ -569,7 +567,7 @@ namespace PeakStaminaHost
                 TextAlignmentOptions.Left, Color.white, new Vector2(0f, 0.5f));
         }
 
-        private TextMeshProUGUI MakeText(string name, Transform parent, string text , float fontSize,
+        private TextMeshProUGUI MakeText(string name, Transform parent, string text, float fontSize,
             Vector2 anchoredPos, Vector2 size, TextAlignmentOptions align, Color color, Vector2 pivot = default)
         {
             GameObject go = NewUIObject(name, parent);
